@@ -14,8 +14,8 @@ public class UpdaterManager : MonoBehaviour
     {
         get
         {
-            string path = Path.GetFullPath(Application.dataPath);
-            return DriveInfo.GetDrives().Where(d => path.StartsWith(d.RootDirectory.FullName)).OrderBy(d => d.RootDirectory.FullName.Length).Last();
+            string path = Path.GetFullPath(Application.dataPath) + Path.DirectorySeparatorChar;
+            return DriveInfo.GetDrives().Where(d => path.StartsWith(d.RootDirectory.FullName.TrimEnd('/', '\\') + Path.DirectorySeparatorChar)).OrderBy(d => d.RootDirectory.FullName.Length).Last();
         }
     }
 
