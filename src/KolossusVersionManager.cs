@@ -282,15 +282,16 @@ public class KolossusVersionManager : MonoBehaviour
         {
             string CurPlatform = "WIN";
 
-            JSONNode jsn = SimpleJSON.JSON.Parse(req2.downloadHandler.text);
+            JSONNode jsn = null;
+            try { jsn = SimpleJSON.JSON.Parse(req2.downloadHandler.text).AsArray; } catch (Exception) { }
             bool err = false;
             JSONNode gameNode = null, verNode = null;
 
             onlineVersion = new Version(9999, 9999, 9999, 9999);
             earliestSupportedVersion = new Version(9999, 9999, 9999, 9999);
 
-            if (jsn.AsArray.Count == 0) err = true;
-            foreach (KeyValuePair<string, JSONNode> jo in jsn.AsArray)
+            if (jsn == null || jsn.AsArray.Count == 0) err = true;
+            else foreach (KeyValuePair<string, JSONNode> jo in jsn.AsArray)
             {
                 JSONNode n = jo;
                 if (!n.HasKey("game") || !n.HasKey("access") || !n.HasKey("Versions")) err = true;
