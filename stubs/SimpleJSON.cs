@@ -20,7 +20,7 @@ namespace SimpleJSON
         private JsonElement element;
         public JSONNode(JsonElement element) { this.element = element; }
 
-        public JSONNode AsArray { get { return this; } }
+        public JSONNode AsArray { get { return element.ValueKind == JsonValueKind.Array ? this : null; } }
         public int Count { get { return Enumerable.Count(this); } }
         public bool HasKey(string aKey) { return element.ValueKind == JsonValueKind.Object && element.TryGetProperty(aKey, out _); }
         public JSONNode this[string aKey] { get { return new JSONNode(HasKey(aKey) ? element.GetProperty(aKey) : default(JsonElement)); } }
@@ -42,8 +42,6 @@ namespace SimpleJSON
         {
             if (element.ValueKind == JsonValueKind.Array)
                 return element.EnumerateArray().Select(e => new KeyValuePair<string, JSONNode>("", new JSONNode(e))).GetEnumerator();
-            if (element.ValueKind == JsonValueKind.Object)
-                return element.EnumerateObject().Select(p => new KeyValuePair<string, JSONNode>(p.Name, new JSONNode(p.Value))).GetEnumerator();
             return Enumerable.Empty<KeyValuePair<string, JSONNode>>().GetEnumerator();
         }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
