@@ -575,9 +575,7 @@ public class KolossusVersionManager : MonoBehaviour
             downloadPercentage = (int)(uwr.downloadProgress * 100);
             if (downloadSize == 0)
             {
-                int contentLength = 0;
-                int.TryParse(uwr.GetResponseHeader("Content-Length"), out contentLength);
-                downloadSize = contentLength;
+                int.TryParse(uwr.GetResponseHeader("Content-Length"), out downloadSize);
             }
             CalculateRemainingTime();
             yield return null;
@@ -589,9 +587,7 @@ public class KolossusVersionManager : MonoBehaviour
         downloadPercentage = (int)(uwr.downloadProgress * 100);
         if (downloadSize == 0)
         {
-            int contentLength = 0;
-            int.TryParse(uwr.GetResponseHeader("Content-Length"), out contentLength);
-            downloadSize = contentLength;
+            int.TryParse(uwr.GetResponseHeader("Content-Length"), out downloadSize);
         }
 
         Debug.Log("Download finished at: " + downloadPercentage + "% " + (downloadBytes / 1024 / 1024) + "MB (" + downloadBytes + " bytes) / " + (downloadSize / 1024 / 1024) + "MB (" + downloadSize + " bytes) after " + (DateTime.Now - downloadStart).ToHMSString());
