@@ -291,9 +291,8 @@ public class KolossusVersionManager : MonoBehaviour
             earliestSupportedVersion = new Version(9999, 9999, 9999, 9999);
 
             if (jsn == null || jsn.AsArray.Count == 0) err = true;
-            else foreach (KeyValuePair<string, JSONNode> jo in jsn.AsArray)
+            else foreach (JSONNode n in jsn.AsArray)
             {
-                JSONNode n = jo;
                 if (!n.HasKey("game") || !n.HasKey("access") || !n.HasKey("Versions")) err = true;
                 else
                 {
@@ -301,9 +300,8 @@ public class KolossusVersionManager : MonoBehaviour
                     else if (n["game"].Value == game && n["access"].Value == "PUBLIC")
                     {
                         gameNode = n;
-                        foreach (KeyValuePair<string, JSONNode> jo2 in n["Versions"].AsArray)
+                        foreach (JSONNode n2 in n["Versions"].AsArray)
                         {
-                            JSONNode n2 = jo2;
                             if (!n2.HasKey("platform") || !n2.HasKey("curVerNum") || !n2.HasKey("earSupVerNum") || !n2.HasKey("unsupVer") || !n2.HasKey("URL")) err = true;
                             else
                             {
